@@ -392,7 +392,7 @@ public sealed class GameCollector
                     Update(s => s);
                 }
 
-                if (ownership == MatchOwnership.Stored && !result)
+                if (ownership == MatchOwnership.Linked && !result)
                     await _notifier.NotifyAsync("match.recorded", ct, null);
 
                 Write($"stats: {match.Match.Playlist} {match.Match.TeamScore}-{match.Match.OpponentScore} {match.EndReason}, MMR {match.Match.MmrBefore:F1}, recorded {ownership}");

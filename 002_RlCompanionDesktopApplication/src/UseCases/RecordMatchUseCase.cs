@@ -25,16 +25,16 @@ public sealed class RecordMatchUseCase
 
         switch (ownership)
         {
-            case MatchOwnership.ThisAccount:
-                // Only matches classified as this account's are ever written to the store.
+            case MatchOwnership.Linked:
+                // Only matches classified as linked are ever written to the store.
                 await _store.SaveMatchAsync(match, cancellationToken);
                 break;
             case MatchOwnership.OtherAccount:
                 await _notifier.NotifyAsync("match.other-account", cancellationToken);
                 break;
-            // An inconclusive match is dropped without trace; the same match can be recorded only
+            // An unknown match is dropped without trace; the same match can be recorded only
             // if it arrives again.
-            case MatchOwnership.Inconclusive:
+            case MatchOwnership.Unknown:
                 // Neither saved nor reported.
                 break;
         }

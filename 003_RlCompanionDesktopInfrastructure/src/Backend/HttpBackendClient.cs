@@ -48,14 +48,14 @@ public sealed class HttpBackendClient : IBackendClient, IReplayUploader
 
         // Results are paired with matches by position, so the response must list them in request
         // order. Zip stops at the shorter list, so a short response drops the trailing matches
-        // silently. Any status other than "accepted" or "duplicate" becomes Error.
+        // silently. Any status other than "accepted" or "duplicate" becomes Rejected.
         return matches.Zip(payload.Results, (match, result) => new SubmissionResult(
             match.MatchGuid,
             result.Status switch
             {
                 "accepted" => SubmissionStatus.Accepted,
                 "duplicate" => SubmissionStatus.Duplicate,
-                _ => SubmissionStatus.Error,
+                _ => SubmissionStatus.Rejected,
             },
             result.Code)).ToList();
     }
@@ -75,7 +75,7 @@ public sealed class HttpBackendClient : IBackendClient, IReplayUploader
         response.EnsureSuccessStatusCode();
         var payload = await response.Content.ReadFromJsonAsync<SyncResponse>(JsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Empty sync response");
-        // Only "accepted" counts. For example, two accepted, one duplicate and one error give 2.
+        // Only "accepted" counts. For example, two accepted, one duplicate and one rejected give 2.
         return payload.Results.Count(r => r.Status == "accepted");
     }
 
@@ -90,7 +90,7 @@ public sealed class HttpBackendClient : IBackendClient, IReplayUploader
         {
             // No token: keep the replay for a later attempt instead of
             // sending a tokenless request.
-            return ReplayUploadOutcome.Transient;
+            return ReplayUploadOutcome.RetryLater;
         }
 
         using var response = await SendReplayAsync(bytes, token, cancellationToken);
@@ -106,15 +106,15 @@ public sealed class HttpBackendClient : IBackendClient, IReplayUploader
         }
 
         // Only the final status counts: after a refreshed retry, the retry's status replaces the
-        // first 401. A 401 or 403 that stays after refresh, a 5xx or a 429 all count as Transient,
+        // first 401. A 401 or 403 that stays after refresh, a 5xx or a 429 all count as RetryLater,
         // so the replay is kept and tried again.
         return (int)status switch
         {
-            >= 200 and < 300 => ReplayUploadOutcome.Succeeded,
+            >= 200 and < 300 => ReplayUploadOutcome.Accepted,
             // Structural refusals: 413 = too large, 400 = bad content type
             // or not a replay.
             400 or 413 => ReplayUploadOutcome.Rejected,
-            _ => ReplayUploadOutcome.Transient,
+            _ => ReplayUploadOutcome.RetryLater,
         };
     }
 

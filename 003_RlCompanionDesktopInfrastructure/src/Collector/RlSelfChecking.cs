@@ -5,31 +5,26 @@ namespace RlCompanion.Desktop.Infrastructure.Collector;
 /// <summary>
 /// Patterns for matchmaking and player lines in the game's launch log.
 /// </summary>
-internal static partial class RlSelfChecking
+internal static class RlSelfChecking
 {
-    [GeneratedRegex(@"Party\.GetOrderedPartyMemberIDs\(\)\.Length=\((?<size>\d+)\)")]
-    internal static partial Regex PartyMemberCountRegex();
+    internal static Regex PartyMemberCountRegex() => new(@"Party\.GetOrderedPartyMemberIDs\(\)\.Length=\((?<size>\d+)\)");
 
     /// <summary>
     /// The playlists group accepts only digits and commas, so a list like "10,11,13" matches whole
     /// and a single playlist matches without a comma.
     /// </summary>
-    [GeneratedRegex(@"Matchmaking: StartMatchmaking at (?<at>\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}) .* for playlists (?<playlists>[\d,]+)")]
-    internal static partial Regex MatchmakingStartRegex();
+    internal static Regex MatchmakingStartRegex() => new(@"Matchmaking: StartMatchmaking at (?<at>\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}) .* for playlists (?<playlists>[\d,]+)");
 
-    [GeneratedRegex(@"Matchmaking: PartyLeaderTier=\((?<tier>\d+)\)")]
-    internal static partial Regex PartyLeaderTierRegex();
+    internal static Regex PartyLeaderTierRegex() => new(@"Matchmaking: PartyLeaderTier=\((?<tier>\d+)\)");
 
     /// <summary>
     /// The rating may be negative or fractional, for example "-12.5".
     /// </summary>
-    [GeneratedRegex(@"Matchmaking: Post-divide PartyLeaderMMR: (?<mu>-?\d+(?:\.\d+)?)")]
-    internal static partial Regex PartyLeaderMmrRegex();
+    internal static Regex PartyLeaderMmrRegex() => new(@"Matchmaking: Post-divide PartyLeaderMMR: (?<mu>-?\d+(?:\.\d+)?)");
 
     /// <summary>
     /// The id must have three '|'-separated fields, the last all digits; quotes or extra pipes
     /// inside a field make the line not match.
     /// </summary>
-    [GeneratedRegex(@"Primary player ID\? '(?<id>[^|']+\|[^|']+\|\d+)'")]
-    internal static partial Regex PrimaryPlayerIdRegex();
+    internal static Regex PrimaryPlayerIdRegex() => new(@"Primary player ID\? '(?<id>[^|']+\|[^|']+\|\d+)'");
 }

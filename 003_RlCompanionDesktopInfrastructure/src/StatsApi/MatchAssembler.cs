@@ -215,8 +215,8 @@ public sealed class MatchAssembler
         return new AssembledMatch(
             stats,
             confidence,
-            match.Ended ? MatchEndReason.Completed : MatchEndReason.Abandoned,
-            ReportedWinner: match.Winner);
+            match.Ended ? MatchEndReason.Finished : MatchEndReason.LeftOrForfeited,
+            WinnerTeam: match.Winner);
     }
 
     /// <summary>
