@@ -105,6 +105,9 @@ public sealed class GameCollector
     /// <summary>How many recent matches the form strip keeps, for all modes.</summary>
     private const int KeptResults = 40;
 
+    /// <summary>How long the Stats API loop waits before it connects again.</summary>
+    private static readonly TimeSpan ReconnectPause = TimeSpan.FromSeconds(3);
+
     /// <summary>How many the strip shows, for the mode you are in now.</summary>
     private const int ShownResults = 5;
 
@@ -319,83 +322,89 @@ public sealed class GameCollector
         var resultKnown = false;
         try
         {
-            await foreach (var evt in _stats.StreamAsync(ct))
+            // The stream ends whenever the game closes or is not there yet; read it again after a
+            // short pause until cancelled.
+            while (true)
             {
-                // Connection is only marked on the first event; nothing here marks it disconnected
-                // when the stream ends.
-                if (!Status.StatsApiConnected)
-                    Update(s => s with { StatsApiConnected = true });
-
-                var match = assembler.Accept(evt);
-
-                // Which playlist is on screen now: the overlay's MMR must be the one for
-                // the mode being played, and this is the first place that names it — well
-                // before the match has enough to record.
-                if (evt.Type == "UpdateState" &&
-                    assembler.CurrentPlaylist is { } scene &&
-                    RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(scene) &&
-                    scene != _activePlaylist)
+                await foreach (var evt in _stats.StreamAsync(ct))
                 {
-                    lock (_gate) _activePlaylist = scene;
-                    Update(s => s);
-                }
+                    // Connection is only marked on the first event; nothing here marks it disconnected
+                    // when the stream ends.
+                    if (!Status.StatsApiConnected)
+                        Update(s => s with { StatsApiConnected = true });
 
-                // MatchEnded precedes the UpdateState that finalizes the scoreboard.
-                if (evt.Type == "MatchEnded")
-                {
-                    // The result is tallied on the UpdateState after MatchEnded, not on MatchEnded
-                    // itself, because the final scoreboard only arrives with that later snapshot.
-                    tallied = true;
-                }
-                else if (tallied && evt.Type == "UpdateState")
-                {
-                    tallied = false;
+                    var match = assembler.Accept(evt);
 
-                    if (!Status.Paused &&
-                        assembler.Current is { Ended: true } finishing &&
-                        RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(finishing.Playlist))
+                    // Which playlist is on screen now: the overlay's MMR must be the one for
+                    // the mode being played, and this is the first place that names it — well
+                    // before the match has enough to record.
+                    if (evt.Type == "UpdateState" &&
+                        assembler.CurrentPlaylist is { } scene &&
+                        RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(scene) &&
+                        scene != _activePlaylist)
                     {
-                        // The result is announced before the match is stored, with the
-                        // session's tally for the mode.
-                        resultKnown = true;
-                        await _notifier.NotifyAsync("replay.save", ct, Tally(finishing));
+                        lock (_gate) _activePlaylist = scene;
+                        Update(s => s);
                     }
+
+                    // MatchEnded precedes the UpdateState that finalizes the scoreboard.
+                    if (evt.Type == "MatchEnded")
+                    {
+                        // The result is tallied on the UpdateState after MatchEnded, not on MatchEnded
+                        // itself, because the final scoreboard only arrives with that later snapshot.
+                        tallied = true;
+                    }
+                    else if (tallied && evt.Type == "UpdateState")
+                    {
+                        tallied = false;
+
+                        if (!Status.Paused &&
+                            assembler.Current is { Ended: true } finishing &&
+                            RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(finishing.Playlist))
+                        {
+                            // The result is announced before the match is stored, with the
+                            // session's tally for the mode.
+                            resultKnown = true;
+                            await _notifier.NotifyAsync("replay.save", ct, Tally(finishing));
+                        }
+                    }
+
+                    if (match is null) continue;
+                    // Captured before the flags reset below, since the notification decision further
+                    // down needs this match's value.
+                    var result = resultKnown;
+                    // Both flags clear once a match is assembled, so an announcement never carries
+                    // over to the next match.
+                    tallied = resultKnown = false;
+
+                    if (Status.Paused)
+                    {
+                        Write($"stats: match {match.Match.MatchGuid} skipped (paused)");
+                        continue;
+                    }
+
+                    await attach.OnMatchAsync(match.Match, ct);
+                    var ownership = await record.HandleAsync(match.Match, match.LocalTargetShare, ct);
+                    Update(s => s with { LastMatch = match });
+
+                    // A left or forfeited ranked match still takes its place in the form
+                    // strip, without an outcome.
+                    if (match.EndReason == MatchEndReason.LeftOrForfeited &&
+                        RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(match.Match.Playlist))
+                    {
+                        // Added with no outcome so the form strip keeps its place; it still counts
+                        // toward PlayedSinceRating, which can block the next delta from settling a
+                        // single match.
+                        lock (_gate) AddResult(match.Match.Playlist, null);
+                        Update(s => s);
+                    }
+
+                    if (ownership == MatchOwnership.Linked && !result)
+                        await _notifier.NotifyAsync("match.recorded", ct, null);
+
+                    Write($"stats: {match.Match.Playlist} {match.Match.TeamScore}-{match.Match.OpponentScore} {match.EndReason}, MMR {match.Match.MmrBefore:F1}, recorded {ownership}");
                 }
-
-                if (match is null) continue;
-                // Captured before the flags reset below, since the notification decision further
-                // down needs this match's value.
-                var result = resultKnown;
-                // Both flags clear once a match is assembled, so an announcement never carries
-                // over to the next match.
-                tallied = resultKnown = false;
-
-                if (Status.Paused)
-                {
-                    Write($"stats: match {match.Match.MatchGuid} skipped (paused)");
-                    continue;
-                }
-
-                await attach.OnMatchAsync(match.Match, ct);
-                var ownership = await record.HandleAsync(match.Match, match.LocalTargetShare, ct);
-                Update(s => s with { LastMatch = match });
-
-                // A left or forfeited ranked match still takes its place in the form
-                // strip, without an outcome.
-                if (match.EndReason == MatchEndReason.LeftOrForfeited &&
-                    RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(match.Match.Playlist))
-                {
-                    // Added with no outcome so the form strip keeps its place; it still counts
-                    // toward PlayedSinceRating, which can block the next delta from settling a
-                    // single match.
-                    lock (_gate) AddResult(match.Match.Playlist, null);
-                    Update(s => s);
-                }
-
-                if (ownership == MatchOwnership.Linked && !result)
-                    await _notifier.NotifyAsync("match.recorded", ct, null);
-
-                Write($"stats: {match.Match.Playlist} {match.Match.TeamScore}-{match.Match.OpponentScore} {match.EndReason}, MMR {match.Match.MmrBefore:F1}, recorded {ownership}");
+                await Task.Delay(ReconnectPause, ct);
             }
         }
         catch (OperationCanceledException) { }
