@@ -91,7 +91,7 @@ internal sealed class ClientBridge
 					// The reply is posted even when the refresh yields null, so the page always
 					// gets an answer for its request id; a null access token in it means no fresh
 					// token came back.
-					string? fresh = await services.Session.RefreshAsync(staleToken);
+					string? fresh = await services.Session.RefreshAsync(staleToken, CancellationToken.None);
 					window.Post(
 						new
 						{
@@ -106,7 +106,7 @@ internal sealed class ClientBridge
 				services.Session.Clear();
 				// Signing out also drops the linked account, so the next session does not upload
 				// under the previous link.
-				await services.Store.SetLinkedAccountAsync(null);
+				await services.Store.SetLinkedAccountAsync(null, CancellationToken.None);
 				break;
 			case "account.set":
 				// Store the new link (or clear it when the id doesn't parse) and sync now.
@@ -119,7 +119,7 @@ internal sealed class ClientBridge
 					)
 						? primaryId
 						: null;
-					await services.Store.SetLinkedAccountAsync(linked);
+					await services.Store.SetLinkedAccountAsync(linked, CancellationToken.None);
 					services.Collector.RequestSync();
 				}
 				break;
