@@ -103,6 +103,46 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
+    public void The_game_overlay_shows_the_configured_items_and_the_moments_result()
+    {
+        using var overlay = new GameOverlayWindow();
+        var data = new Infrastructure.OverlayServer.OverlaySnapshot(true, "ranked-doubles", 1214, -9, 3, 1, [true, false, null]);
+
+        overlay.Render(new OverlayConfig(true, "always", ["mmr", "mmrChange", "session", "form"]), data, null);
+        Assert.True(overlay.Visible);
+        Assert.Equal(["1214 (-9)", "Session 3-1", "● ○ –"], overlay.Controls[0].Text.Split([Environment.NewLine], StringSplitOptions.None));
+
+        overlay.Render(new OverlayConfig(true, "moment", ["score", "mmr"]), data, new OverlayMoment(new MatchOutcome(2, 3, false, 3, 2)));
+        Assert.Equal(["2 - 3  Loss", "Session 3-2", "1214"], overlay.Controls[0].Text.Split([Environment.NewLine], StringSplitOptions.None));
+    }
+
+    [Fact]
+    public void Settings_come_from_the_environment_and_the_dev_server_replaces_the_bundled_ui()
+    {
+        var data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("RLC_DATA_DIR", data);
+        Environment.SetEnvironmentVariable("RLC_API_URL", "http://localhost:6000/");
+        Environment.SetEnvironmentVariable("RLC_UPDATE_URL", " ");
+        try
+        {
+            var bundled = ClientSettings.Load();
+            Assert.True(Directory.Exists(data));
+            Assert.Equal((Path.Combine(data, "client.db"), "http://localhost:6000/"), (bundled.DatabasePath, bundled.ApiBaseUrl.ToString()));
+            Assert.Null(bundled.UpdateFeed);
+            Assert.Equal((Path.Combine(AppContext.BaseDirectory, "ui"), null), (bundled.UiFolder, bundled.UiDevServer));
+
+            Environment.SetEnvironmentVariable("RLC_UI_URL", "http://localhost:5999/");
+            var dev = ClientSettings.Load();
+            Assert.Equal((null, new Uri("http://localhost:5999/")), (dev.UiFolder, dev.UiDevServer));
+        }
+        finally
+        {
+            foreach (var name in new[] { "RLC_DATA_DIR", "RLC_API_URL", "RLC_UPDATE_URL", "RLC_UI_URL" })
+                Environment.SetEnvironmentVariable(name, null);
+        }
+    }
+
+    [Fact]
     public void Both_locales_hold_every_key_the_code_asks_for()
     {
         var source = AppContext.BaseDirectory;

@@ -101,6 +101,34 @@ public class SyncTests
         Assert.Null(await reopened.GetLinkedAccountAsync(default));
     }
 
+    [Fact]
+    public async Task Auth_linking_and_rating_snapshots_speak_the_backends_json()
+    {
+        var handler = new FakeHandler((request, body) => request.RequestUri!.AbsolutePath switch
+        {
+            "/v1/auth/register" or "/v1/auth/login" when !body.Contains("wrong") =>
+                FakeHandler.Json("""{"accessToken":"a1","refreshToken":"r1","expiresInSeconds":60}"""),
+            "/v1/me/linked-account" when request.Headers.Authorization?.Parameter == "a1" => new HttpResponseMessage(HttpStatusCode.NoContent),
+            "/v1/sync/mmr-snapshots" => FakeHandler.Json("""{"results":[{"status":"accepted"},{"status":"duplicate"},{"status":"rejected"}]}"""),
+            _ => new HttpResponseMessage(HttpStatusCode.Unauthorized),
+        });
+        using var http = handler.Client();
+        var auth = new BackendAuthClient(http);
+
+        Assert.Equal(new BackendTokens("a1", "r1", 60), await auth.RegisterAsync("me@example.com", "pw", "Me", "en", default));
+        Assert.Contains("\"displayName\":\"Me\"", handler.Sent[^1].Body);
+        Assert.Null(await auth.LoginAsync("me@example.com", "wrong", default));
+        Assert.True(await auth.LinkAccountAsync("a1", "Steam", "Steam|1|0", "Me", default));
+        Assert.Contains("\"primaryId\":\"Steam|1|0\"", handler.Sent[^1].Body);
+        Assert.False(await auth.LinkAccountAsync("stale", "Steam", "Steam|1|0", null, default));
+
+        var reading = new MmrReading(PlaylistCodes.RankedDuel, 900, At(0), MmrSource.LaunchLog);
+        var backend = new HttpBackendClient(http, () => "a1");
+        Assert.Equal(1, await backend.SubmitMmrSnapshotsAsync([(reading, 12), (reading, null), (reading with { Source = MmrSource.Manual }, null)], default));
+        Assert.Contains("\"tier\":12", handler.Sent[^1].Body);
+        Assert.Contains("\"source\":\"manual\"", handler.Sent[^1].Body);
+    }
+
     private sealed class ListedFolder(IReadOnlyList<ReplayFile> files) : IReplayFolder
     {
         public IReadOnlyList<ReplayFile> List() => files;

@@ -72,26 +72,16 @@ public sealed class OverlayHttpServer(int port, Func<string> overlayJson, string
             {
                 await WriteAsync(context.Response, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(overlayJson()));
             }
-            else if (uiFolder is not null)
-            {
-                var root = Path.GetFullPath(uiFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                var file = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path).TrimStart('/')));
-                // Nothing outside the folder is served, whatever the path climbs to.
-                if (file.StartsWith(root, StringComparison.Ordinal) && File.Exists(file))
-                {
-                    var type = ContentTypes.TryGetValue(Path.GetExtension(file), out var known) ? known : "application/octet-stream";
-                    await WriteAsync(context.Response, 200, type, File.ReadAllBytes(file));
-                }
-                else
-                {
-                    await WriteAsync(context.Response, 404, "text/plain", Encoding.UTF8.GetBytes("not found"));
-                }
-            }
-            else if (uiDevServer is not null)
+            else if (uiFolder is null && uiDevServer is not null)
             {
                 using var response = await DevServer.GetAsync(new Uri(uiDevServer, context.Request.Url.PathAndQuery));
                 await WriteAsync(context.Response, (int)response.StatusCode,
                     response.Content.Headers.ContentType?.ToString(), await response.Content.ReadAsByteArrayAsync());
+            }
+            else if (FileOf(path) is { } file)
+            {
+                var type = ContentTypes.TryGetValue(Path.GetExtension(file), out var known) ? known : "application/octet-stream";
+                await WriteAsync(context.Response, 200, type, File.ReadAllBytes(file));
             }
             else
             {
@@ -109,6 +99,16 @@ public sealed class OverlayHttpServer(int port, Func<string> overlayJson, string
             }
             catch (Exception) { }
         }
+    }
+
+    /// <summary>The file of that path under the ui folder; nothing outside the folder, whatever the
+    /// path climbs to.</summary>
+    private string? FileOf(string path)
+    {
+        if (uiFolder is null) return null;
+        var root = Path.GetFullPath(uiFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var file = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path).TrimStart('/')));
+        return file.StartsWith(root, StringComparison.Ordinal) && File.Exists(file) ? file : null;
     }
 
     private static async Task WriteAsync(HttpListenerResponse response, int status, string? contentType, byte[] body)
