@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -21,12 +20,10 @@ public sealed class WebSocketStatsApiClient(Uri endpoint) : IStatsApiClient
 
     public async IAsyncEnumerable<StatsApiEvent> StreamAsync([EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        using var tcp = new TcpClient();
-        WebSocket socket;
+        using var socket = new ClientWebSocket();
         try
         {
-            await tcp.ConnectAsync(endpoint.Host, endpoint.Port);
-            socket = await OpenAsync(tcp.GetStream(), cancellationToken);
+            await socket.ConnectAsync(endpoint, cancellationToken);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -34,50 +31,18 @@ public sealed class WebSocketStatsApiClient(Uri endpoint) : IStatsApiClient
             yield break;
         }
 
-        using (socket)
+        ConnectionChanged?.Invoke(true);
+        try
         {
-            ConnectionChanged?.Invoke(true);
-            try
+            while (await ReceiveAsync(socket, cancellationToken) is { } message)
             {
-                while (await ReceiveAsync(socket, cancellationToken) is { } message)
-                {
-                    if (Decode(message) is { } evt) yield return evt;
-                }
-            }
-            finally
-            {
-                ConnectionChanged?.Invoke(false);
+                if (Decode(message) is { } evt) yield return evt;
             }
         }
-    }
-
-    /// <summary>
-    /// The WebSocket opening handshake, then the framework's client socket over the same stream.
-    /// <see cref="ClientWebSocket"/> is not used: Mono's checks the server's answer against a
-    /// misspelt key GUID and refuses every server that answers correctly.
-    /// </summary>
-    private async Task<WebSocket> OpenAsync(NetworkStream stream, CancellationToken cancellationToken)
-    {
-        var key = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
-        var request = Encoding.ASCII.GetBytes(
-            $"GET {endpoint.PathAndQuery} HTTP/1.1\r\nHost: {endpoint.Authority}\r\nUpgrade: websocket\r\n" +
-            $"Connection: Upgrade\r\nSec-WebSocket-Key: {key}\r\nSec-WebSocket-Version: 13\r\n\r\n");
-        await stream.WriteAsync(request, 0, request.Length, cancellationToken);
-
-        // The answer's head is read a byte at a time, so no frame after it is taken from the stream.
-        var head = new StringBuilder();
-        var next = new byte[1];
-        while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
+        finally
         {
-            if (await stream.ReadAsync(next, 0, 1, cancellationToken) == 0)
-                throw new WebSocketException("The connection closed during the handshake.");
-            head.Append((char)next[0]);
+            ConnectionChanged?.Invoke(false);
         }
-        if (!head.ToString().StartsWith("HTTP/1.1 101", StringComparison.Ordinal))
-            throw new WebSocketException("Not a WebSocket: " + head.ToString().Split('\r')[0]);
-
-        return WebSocket.CreateClientWebSocket(
-            stream, null, 8192, 1024, TimeSpan.FromSeconds(30), false, WebSocket.CreateClientBuffer(8192, 1024));
     }
 
     /// <summary>One whole text message, or null once the socket closes or fails.</summary>
