@@ -76,8 +76,12 @@ app.MapPost("/v1/sync/matches", (HttpRequest request, JsonObject body) =>
             var players = (match?["players"] as JsonArray ?? []).Select(p => PlayerKey.Parse(Text(p, "primaryId")));
             if (missing is not null)
                 results.Add(new { status = "rejected", code = $"match.{missing}_required" });
-            else if (user.Matches.Any(m => Text(m, "matchGuid") == Text(match, "matchGuid")))
+            else if (user.Matches.FindIndex(m => Text(m, "matchGuid") == Text(match, "matchGuid")) is var at and >= 0)
+            {
+                // A match sent again (with its rating attached since) replaces the stored copy.
+                user.Matches[at] = match!.DeepClone();
                 results.Add(new { status = "duplicate", code = (string?)null });
+            }
             else if (user.Linked is null || !players.Contains(user.Linked))
                 results.Add(new { status = "rejected", code = "match.not_linked_account" });
             else
