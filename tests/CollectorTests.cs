@@ -88,6 +88,38 @@ public class CollectorTests
         Assert.Equal([true, null, null], overlay.TeamGoals);
     }
 
+    [Fact]
+    public async Task A_ranked_match_that_ends_with_no_outcome_takes_its_place_and_the_sign_of_the_next_rating()
+    {
+        var path = Path.GetTempFileName();
+        string[] Rating(int minute, string mmr) =>
+        [
+            $"[0003.00] Matchmaking: StartMatchmaking at 2026-12-14 20:{minute:00}:00 (local) for playlists 11",
+            $"[0003.20] Matchmaking: Post-divide PartyLeaderMMR: {mmr}",
+        ];
+        File.WriteAllLines(path, ["[0001.10] Log: Primary player ID? 'Steam|1|0'", .. Rating(0, "50.5")]);
+        GameCollector? collector = null;
+        var stats = new FakeStats(() => collector!.Overlay.MyMmr is not null,
+            Update("quiet", 0, 1, true, "Steam|1|0"),
+            new(DateTimeOffset.Now, StatsApiEventTypes.MatchEnded, """{"MatchGuid":"quiet"}"""),
+            Update("quiet", 0, 1, true, "Steam|1|0"),
+            Destroyed());
+        collector = new GameCollector(new InMemoryLocalStore(), new LaunchLogTailReader(path, TimeSpan.FromMilliseconds(20)),
+            stats, NoBackend, new RecordingNotifier(), () => false);
+        using var stop = new CancellationTokenSource();
+        var run = collector.RunAsync(stop.Token);
+
+        await Wait.Until(() => collector.Status.LastMatch?.Match.MatchGuid == "quiet", "the match");
+        File.AppendAllLines(path, Rating(10, "50.05"));
+        await Wait.Until(() => collector.Overlay.MmrChange is not null, "the next rating");
+        stop.Cancel();
+        await run;
+
+        var overlay = collector.Overlay;
+        Assert.Equal((1101d, 0, 1), (overlay.MyMmr!.Value, overlay.MyScore, overlay.OppScore));
+        Assert.Equal([false], overlay.TeamGoals);
+    }
+
     internal static LocalMatch Match(string guid, DateTimeOffset start, params string[] players) => new()
     {
         MatchGuid = guid,

@@ -163,9 +163,9 @@ public sealed class GameCollector
     {
         lock (_gate)
         {
-            // Only a match with a known outcome is added here; one without waits for the rating
-            // delta in the log loop.
-            if (live.Won is { } won) AddResult(live.Playlist, won);
+            // A match without a known outcome is added too; the rating delta in the log loop fills
+            // it in.
+            AddResult(live.Playlist, live.Won);
             var board = BoardOf(live.Playlist);
             return new MatchOutcome(live.TeamScore, live.OpponentScore, live.Won, board.Wins, board.Losses);
         }

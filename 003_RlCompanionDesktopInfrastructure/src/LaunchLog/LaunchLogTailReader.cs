@@ -31,6 +31,7 @@ public sealed class LaunchLogTailReader : ILaunchLogReader
         var parser = new LaunchLogParser();
         long offset = 0;
         var pending = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
 
         // Reading starts at the beginning of the file, so what is already
         // there is caught up on; the first tick never counts as a rewrite.
@@ -40,7 +41,7 @@ public sealed class LaunchLogTailReader : ILaunchLogReader
         {
             // Offset persists across ticks, so each read picks up only bytes appended since the
             // previous one.
-            var chunk = ReadNew(ref offset, out var rewritten);
+            var chunk = ReadNew(ref offset, decoder, out var rewritten);
             if (rewritten && !replayFromStart)
             {
                 // The file was truncated or recreated under us — a closed and
@@ -69,7 +70,7 @@ public sealed class LaunchLogTailReader : ILaunchLogReader
 
     // Reads whatever arrived since the last call, tolerating a missing,
     // locked or truncated file.
-    private string ReadNew(ref long offset, out bool rewritten)
+    private string ReadNew(ref long offset, Decoder decoder, out bool rewritten)
     {
         rewritten = false;
         try
@@ -86,6 +87,7 @@ public sealed class LaunchLogTailReader : ILaunchLogReader
             {
                 offset = 0;
                 rewritten = true;
+                decoder.Reset();
             }
             // Nothing new since last tick; the file is not reopened for data until it grows.
             if (stream.Length == offset) return "";
@@ -95,9 +97,10 @@ public sealed class LaunchLogTailReader : ILaunchLogReader
             var read = stream.Read(buf, 0, buf.Length);
             // Advances by bytes actually read, so a short read is picked up again next tick.
             offset += read;
-            // A multi-byte UTF-8 character split across two reads decodes to replacement
-            // characters here, since each chunk is decoded on its own.
-            return Encoding.UTF8.GetString(buf, 0, read);
+            // The decoder keeps the first bytes of a multi-byte UTF-8 character split across two
+            // reads, and decodes it whole with the next chunk.
+            var chars = new char[decoder.GetCharCount(buf, 0, read)];
+            return new string(chars, 0, decoder.GetChars(buf, 0, read, chars, 0));
         }
         catch (FileNotFoundException) { return ""; }
         catch (DirectoryNotFoundException) { return ""; }
