@@ -60,7 +60,7 @@ internal static class Program {
     void Log(string message) {
       try {
         File.AppendAllText(logPath, $"{DateTimeOffset.Now:O} {message}{Environment.NewLine}");
-      } catch (IOException) { }
+      } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
     var updater = new Updater(settings.UpdateFeed, Log);
     var preferences = new Preferences(store);
