@@ -146,8 +146,8 @@ public sealed class AppTests : IDisposable
     public void Both_locales_hold_every_key_the_code_asks_for()
     {
         var source = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(source, "001_RlCompanionDesktopApp"))) source = Path.GetDirectoryName(source)!;
-        var keys = Directory.GetFiles(Path.Combine(source, "001_RlCompanionDesktopApp", "src"), "*.cs")
+        while (!Directory.Exists(Path.Combine(source, "RlCompanion.Desktop.App"))) source = Path.GetDirectoryName(source)!;
+        var keys = Directory.GetFiles(Path.Combine(source, "RlCompanion.Desktop.App"), "*.cs")
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Strings\.Get\(""([^""]+)""\)").Cast<Match>())
             .Select(m => m.Groups[1].Value)
             .Concat(new[] { NotificationCodes.MatchFromOtherAccount, NotificationCodes.MatchRecorded, NotificationCodes.SaveReplay }.Select(c => "notify." + c))
