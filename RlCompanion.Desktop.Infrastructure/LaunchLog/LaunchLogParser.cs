@@ -12,11 +12,11 @@ namespace RlCompanion.Desktop.Infrastructure.LaunchLog;
 /// </summary>
 public sealed class LaunchLogParser
 {
-    private readonly Regex _playerId = RlSelfChecking.PrimaryPlayerIdRegex();
-    private readonly Regex _partySize = RlSelfChecking.PartyMemberCountRegex();
-    private readonly Regex _queueStart = RlSelfChecking.MatchmakingStartRegex();
-    private readonly Regex _tier = RlSelfChecking.PartyLeaderTierRegex();
-    private readonly Regex _mmr = RlSelfChecking.PartyLeaderMmrRegex();
+    private readonly Regex _playerId = LaunchLogPatterns.PrimaryPlayerIdRegex();
+    private readonly Regex _partySize = LaunchLogPatterns.PartyMemberCountRegex();
+    private readonly Regex _queueStart = LaunchLogPatterns.MatchmakingStartRegex();
+    private readonly Regex _tier = LaunchLogPatterns.PartyLeaderTierRegex();
+    private readonly Regex _mmr = LaunchLogPatterns.PartyLeaderMmrRegex();
 
     private int _party = 1;
     private Queue? _queue;

@@ -5,7 +5,7 @@ namespace RlCompanion.Desktop.Infrastructure.Collector;
 /// <summary>
 /// Patterns for matchmaking and player lines in the game's launch log.
 /// </summary>
-internal static class RlSelfChecking
+internal static class LaunchLogPatterns
 {
     internal static Regex PartyMemberCountRegex() => new(@"Party\.GetOrderedPartyMemberIDs\(\)\.Length=\((?<size>\d+)\)");
 
