@@ -92,7 +92,7 @@ internal sealed class TrayContext : ApplicationContext, INotifier {
     _ui.Post(_ => {
       // The overlay is the proud moment for a replay the game just wrote; other events
       // stay on the tray balloon.
-      if (code == "replay.save" && _services.Preferences.GameOverlay.Enabled)
+      if (code == NotificationCodes.SaveReplay && _services.Preferences.GameOverlay.Enabled)
         ShowMoment(match);
       else {
         var key = "notify." + code;
@@ -133,7 +133,7 @@ internal sealed class TrayContext : ApplicationContext, INotifier {
   /// <summary>A believable live state for the test button.</summary>
   private static readonly Infrastructure.OverlayServer.OverlaySnapshot PreviewData = new(
     Connected: true,
-    Playlist: "ranked-doubles",
+    Playlist: Domain.PlaylistCodes.RankedDoubles,
     MyMmr: 1214,
     MmrChange: 9,
     MyScore: 3,

@@ -250,7 +250,7 @@ public sealed class GameCollector
                         // The rating just stored is the new current one; its delta
                         // against the rating before it is this game's change, and the
                         // outcome is the sign of that change.
-                        if (RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(rating.Reading.Playlist))
+                        if (PlaylistCodes.IsRanked(rating.Reading.Playlist))
                         {
                             // Readings are read back from the store after attaching, so the last
                             // entry is the rating just observed and the one before it is the
@@ -338,9 +338,9 @@ public sealed class GameCollector
                     // Which playlist is on screen now: the overlay's MMR must be the one for
                     // the mode being played, and this is the first place that names it — well
                     // before the match has enough to record.
-                    if (evt.Type == "UpdateState" &&
+                    if (evt.Type == StatsApiEventTypes.UpdateState &&
                         assembler.CurrentPlaylist is { } scene &&
-                        RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(scene) &&
+                        PlaylistCodes.IsRanked(scene) &&
                         scene != _activePlaylist)
                     {
                         lock (_gate) _activePlaylist = scene;
@@ -348,24 +348,24 @@ public sealed class GameCollector
                     }
 
                     // MatchEnded precedes the UpdateState that finalizes the scoreboard.
-                    if (evt.Type == "MatchEnded")
+                    if (evt.Type == StatsApiEventTypes.MatchEnded)
                     {
                         // The result is tallied on the UpdateState after MatchEnded, not on MatchEnded
                         // itself, because the final scoreboard only arrives with that later snapshot.
                         tallied = true;
                     }
-                    else if (tallied && evt.Type == "UpdateState")
+                    else if (tallied && evt.Type == StatsApiEventTypes.UpdateState)
                     {
                         tallied = false;
 
                         if (!Status.Paused &&
                             assembler.Current is { Ended: true } finishing &&
-                            RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(finishing.Playlist))
+                            PlaylistCodes.IsRanked(finishing.Playlist))
                         {
                             // The result is announced before the match is stored, with the
                             // session's tally for the mode.
                             resultKnown = true;
-                            await _notifier.NotifyAsync("replay.save", ct, Tally(finishing));
+                            await _notifier.NotifyAsync(NotificationCodes.SaveReplay, ct, Tally(finishing));
                         }
                     }
 
@@ -390,7 +390,7 @@ public sealed class GameCollector
                     // A left or forfeited ranked match still takes its place in the form
                     // strip, without an outcome.
                     if (match.EndReason == MatchEndReason.LeftOrForfeited &&
-                        RlCompanion.Desktop.Domain.PlaylistCodes.IsRanked(match.Match.Playlist))
+                        PlaylistCodes.IsRanked(match.Match.Playlist))
                     {
                         // Added with no outcome so the form strip keeps its place; it still counts
                         // toward PlayedSinceRating, which can block the next delta from settling a
@@ -400,7 +400,7 @@ public sealed class GameCollector
                     }
 
                     if (ownership == MatchOwnership.Linked && !result)
-                        await _notifier.NotifyAsync("match.recorded", ct, null);
+                        await _notifier.NotifyAsync(NotificationCodes.MatchRecorded, ct, null);
 
                     Write($"stats: {match.Match.Playlist} {match.Match.TeamScore}-{match.Match.OpponentScore} {match.EndReason}, MMR {match.Match.MmrBefore:F1}, recorded {ownership}");
                 }

@@ -26,7 +26,7 @@ public sealed class AttachMmrUseCase(ILocalStore store)
         var matches = await _store.GetMatchesAwaitingMmrAsync(reading.Playlist, cancellationToken);
         // Only matches that started strictly before the reading qualify; if several are waiting,
         // the one that started last wins.
-        var match = matches.Where(m => m.StartedAt < reading.CapturedAt).MaxBy((LocalMatch m) => m.StartedAt);
+        var match = matches.Where(m => m.StartedAt < reading.CapturedAt).MaxBy(m => m.StartedAt);
 
         if (match is null)
         {
@@ -64,8 +64,8 @@ public sealed class AttachMmrUseCase(ILocalStore store)
         var matches = await _store.GetMatchesAwaitingMmrAsync(match.Playlist, cancellationToken);
         // The match itself is excluded in case it is already stored as awaiting; earlier stays
         // null when no older match waits.
-        var earlier = matches.Where((LocalMatch m) => m.MatchGuid != match.MatchGuid && m.StartedAt < match.StartedAt)
-            .Select((LocalMatch m) => (DateTimeOffset?)m.StartedAt).Max();
+        var earlier = matches.Where(m => m.MatchGuid != match.MatchGuid && m.StartedAt < match.StartedAt)
+            .Select(m => (DateTimeOffset?)m.StartedAt).Max();
         // The earlier start is passed to Link, presumably to keep readings that belong to the
         // previous match from being taken.
         MatchMmr.Link(match, await _store.GetMmrReadingsAsync(match.Playlist, cancellationToken), earlier);

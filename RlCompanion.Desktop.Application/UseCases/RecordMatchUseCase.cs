@@ -30,7 +30,7 @@ public sealed class RecordMatchUseCase
                 await _store.SaveMatchAsync(match, cancellationToken);
                 break;
             case MatchOwnership.OtherAccount:
-                await _notifier.NotifyAsync("match.other-account", cancellationToken);
+                await _notifier.NotifyAsync(NotificationCodes.MatchFromOtherAccount, cancellationToken);
                 break;
             // An unknown match is dropped without trace; the same match can be recorded only
             // if it arrives again.

@@ -54,9 +54,8 @@ public sealed class MatchAssembler
             // Only teams 0 and 1 are considered: any team other than 0 is taken as opponent 0, and
             // a missing score reads as 0.
             var opponentScore = match.TeamScores.GetValueOrDefault(team == 0 ? 1 : 0);
-            var ended = match.Ended;
             bool? winner = local is null || match.Winner is null ? null : match.Winner == local.Team;
-            return new LiveMatch(playlist, teamScore, opponentScore, ended, winner);
+            return new LiveMatch(playlist, teamScore, opponentScore, match.Ended, winner);
         }
     }
 
@@ -68,11 +67,11 @@ public sealed class MatchAssembler
     {
         switch (evt.Type)
         {
-            case "UpdateState":
+            case StatsApiEventTypes.UpdateState:
                 OnUpdate(evt);
                 return null;
 
-            case "MatchEnded":
+            case StatsApiEventTypes.MatchEnded:
                 // The engine ended the match properly, so say who won. This is not
                 // committed until `MatchDestroyed` — the assembler decides that.
                 if (_current is { } ended && GuidOf(evt.Data) == ended.Guid)
@@ -83,7 +82,7 @@ public sealed class MatchAssembler
                 }
                 return null;
 
-            case "MatchDestroyed":
+            case StatsApiEventTypes.MatchDestroyed:
                 // The only reliable end signal: it also covers a forfeit and a
                 // teammate quitting, neither of which sends MatchEnded.
                 if (_current is { } match)
