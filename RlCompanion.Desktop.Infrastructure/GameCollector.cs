@@ -318,7 +318,7 @@ public sealed class GameCollector
         var assembler = new MatchAssembler(() => Status.LocalPrimaryId);
         var attach = new AttachMmrUseCase(_store);
         var record = new RecordMatchUseCase(_store, _notifier);
-        var tallied = false;
+        var tallyDue = false;
         var resultKnown = false;
         try
         {
@@ -352,11 +352,11 @@ public sealed class GameCollector
                     {
                         // The result is tallied on the UpdateState after MatchEnded, not on MatchEnded
                         // itself, because the final scoreboard only arrives with that later snapshot.
-                        tallied = true;
+                        tallyDue = true;
                     }
-                    else if (tallied && evt.Type == StatsApiEventTypes.UpdateState)
+                    else if (tallyDue && evt.Type == StatsApiEventTypes.UpdateState)
                     {
-                        tallied = false;
+                        tallyDue = false;
 
                         if (!Status.Paused &&
                             assembler.Current is { Ended: true } finishing &&
@@ -372,10 +372,10 @@ public sealed class GameCollector
                     if (match is null) continue;
                     // Captured before the flags reset below, since the notification decision further
                     // down needs this match's value.
-                    var result = resultKnown;
+                    var announced = resultKnown;
                     // Both flags clear once a match is assembled, so an announcement never carries
                     // over to the next match.
-                    tallied = resultKnown = false;
+                    tallyDue = resultKnown = false;
 
                     if (Status.Paused)
                     {
@@ -399,7 +399,7 @@ public sealed class GameCollector
                         Update(s => s);
                     }
 
-                    if (ownership == MatchOwnership.Linked && !result)
+                    if (ownership == MatchOwnership.Linked && !announced)
                         await _notifier.NotifyAsync(NotificationCodes.MatchRecorded, ct, null);
 
                     Write($"stats: {match.Match.Playlist} {match.Match.TeamScore}-{match.Match.OpponentScore} {match.EndReason}, MMR {match.Match.MmrBefore:F1}, recorded {ownership}");
