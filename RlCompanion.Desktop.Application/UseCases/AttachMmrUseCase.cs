@@ -66,8 +66,8 @@ public sealed class AttachMmrUseCase(ILocalStore store)
         // null when no older match waits.
         var earlier = matches.Where(m => m.MatchGuid != match.MatchGuid && m.StartedAt < match.StartedAt)
             .Select(m => (DateTimeOffset?)m.StartedAt).Max();
-        // The earlier start is passed to Link, presumably to keep readings that belong to the
-        // previous match from being taken.
+        // The earlier start is passed to Link to keep readings that belong to the previous match
+        // from being taken.
         MatchMmr.Link(match, await _store.GetMmrReadingsAsync(match.Playlist, cancellationToken), earlier);
     }
 }

@@ -3,8 +3,8 @@ using RlCompanion.Desktop.Domain;
 namespace RlCompanion.Desktop.Infrastructure.StatsApi;
 
 /// <summary>
-/// Un <see cref="LocalMatch"/> acabado de armar más lo que hace falta para elegir las
-/// estadísticas del jugador local a enviar.
+/// A freshly assembled <see cref="LocalMatch"/>, plus what it takes to choose the local player's
+/// stats to send.
 /// </summary>
 public sealed record AssembledMatch(
     LocalMatch Match,

@@ -5,9 +5,9 @@ using RlCompanion.Desktop.Domain;
 namespace RlCompanion.Desktop.Infrastructure.Storage;
 
 /// <summary>
-/// Implementación en memoria de <see cref="ILocalStore"/>. Sirve tanto para tests como
-/// para una instalación local sin estado persistente (datos en RAM, sin fichero SQLite).
-/// Es thread-safe gracias a los diccionarios concurrentes.
+/// In-memory implementation of <see cref="ILocalStore"/>. It serves tests as well as a local
+/// install without persistent state (data in RAM, no SQLite file).
+/// It is thread-safe thanks to the concurrent collections.
 /// </summary>
 public sealed class InMemoryLocalStore : ILocalStore
 {
@@ -38,8 +38,8 @@ public sealed class InMemoryLocalStore : ILocalStore
 
     public Task<IReadOnlyList<LocalMatch>> GetMatchesAwaitingMmrAsync(string playlist, CancellationToken cancellationToken)
     {
-        // El match esperando MMR sigue siendo "sincronizable" (ya pasó a Synced, o está recién
-        // encolado y se reintentará) y no tiene MmrAfter todavía. Rejected se excluye.
+        // A match awaiting MMR can still be synced (it is already Synced, or newly queued and to be
+        // retried) and has no MmrAfter yet. Rejected is left out.
         IReadOnlyList<LocalMatch> awaiting = _matches.Values
             .Where(m => m.Playlist == playlist
                      && !m.MmrAfter.HasValue

@@ -7,7 +7,7 @@ using RlCompanion.Desktop.Domain;
 namespace RlCompanion.Desktop.Infrastructure.Storage;
 
 /// <summary>
-/// Implementación SQLite de <see cref="ILocalStore"/>.
+/// SQLite implementation of <see cref="ILocalStore"/>.
 /// </summary>
 public sealed class SqliteLocalStore : ILocalStore, IDisposable
 {
@@ -110,8 +110,8 @@ public sealed class SqliteLocalStore : ILocalStore, IDisposable
             {
                 continue;
             }
-            // El payload JSON congela el SyncState del momento del guardado; tras marcarlo Synced
-            // (mediante SetMatchSyncState) sólo es fiable el valor actualizado de la columna.
+            // The JSON payload freezes the SyncState as it was when saved; once marked Synced
+            // (through SetMatchSyncState) only the column's updated value can be trusted.
             match.SyncState = Enum.Parse<SyncState>(reader.GetString(1));
             result.Add(match);
         }
@@ -194,7 +194,7 @@ public sealed class SqliteLocalStore : ILocalStore, IDisposable
 
     public Task<PlayerId?> GetLinkedAccountAsync(CancellationToken cancellationToken)
     {
-        // El valor JSON se guarda en la tabla settings bajo la clave "linked_account".
+        // The JSON value is kept in the settings table under the key "linked_account".
         string? json = GetSetting("linked_account");
         if (json is null)
         {
@@ -222,7 +222,7 @@ public sealed class SqliteLocalStore : ILocalStore, IDisposable
     }
 
     /// <summary>
-    /// Lee un ajuste de la tabla <c>settings</c>. Devuelve <c>null</c> si la clave no existe.
+    /// Reads a setting from the <c>settings</c> table. Returns <c>null</c> if the key does not exist.
     /// </summary>
     public string? GetSetting(string key)
     {
@@ -234,7 +234,7 @@ public sealed class SqliteLocalStore : ILocalStore, IDisposable
         return command.ExecuteScalar() as string;
     }
 
-    /// <summary>Guarda un ajuste de la tabla <c>settings</c> (upsert).</summary>
+    /// <summary>Stores a setting in the <c>settings</c> table (upsert).</summary>
     public void SetSetting(string key, string value)
     {
         using SqliteConnection connection = Open();
@@ -249,7 +249,7 @@ public sealed class SqliteLocalStore : ILocalStore, IDisposable
         command.ExecuteNonQuery();
     }
 
-    /// <summary>Borra un ajuste de la tabla <c>settings</c>. No falla si no existe.</summary>
+    /// <summary>Deletes a setting from the <c>settings</c> table. Does not fail if it is missing.</summary>
     public void RemoveSetting(string key)
     {
         using SqliteConnection connection = Open();
